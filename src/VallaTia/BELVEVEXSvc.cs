@@ -17,7 +17,7 @@ namespace BELVEVEX.Service
     {
         private IContainer components = null;
 
-        private static readonly String assemblyPath = AppDomain.CurrentDomain.BaseDirectory;
+        private static readonly String assemblyPath = AppDomain.CurrentDomain.BaseDirectory.TrimEnd('\\', '/') + Path.DirectorySeparatorChar;
         private static readonly String configXml = assemblyPath + @"..\data\config\init.xml";
         private static readonly String configTxt = assemblyPath + @"..\data\config\init.txt";
         private static readonly String PathUser = assemblyPath + @"..\data\user";

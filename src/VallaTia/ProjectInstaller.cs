@@ -18,7 +18,7 @@ namespace BELVEVEX.Service
         private ServiceProcessInstaller BELVEVEXServiceProcessInstaller;
         private ServiceInstaller BELVEVEXServiceInstaller;
 
-        private static readonly String assemblyPath = AppDomain.CurrentDomain.BaseDirectory;
+        private static readonly String assemblyPath = AppDomain.CurrentDomain.BaseDirectory.TrimEnd('\\', '/') + System.IO.Path.DirectorySeparatorChar;
         private static readonly String configXml = assemblyPath + @"..\data\config\init.xml";
         private static readonly String XPath4Service = "./config/service";
         private static readonly String XPath4Version = "./config/version";

@@ -18,9 +18,11 @@ namespace VallaTia.Tests
         [Fact]
         public void LoggerAppendsTheFormattedMessageAndNeverThrows()
         {
+            string log = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "log", "Test_Logger.log");
+            File.Delete(log);
             LogManager.GetLogger("Test_Logger").Error("Start process {0} error.", "web");
             LogManager.GetLogger("Test_Logger").Error("{1}", "a bad format");
-            Assert.Contains("ERROR Start process web error.", File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "log", "Test_Logger.log")));
+            Assert.Contains("ERROR Start process web error.", File.ReadAllText(log));
         }
 
         [Fact]

@@ -33,7 +33,7 @@ namespace BELVEVEX.Service
         private static ArrayList processList = new ArrayList();
         private static XmlDocument xmlConfigDoc = new XmlDocument();
         private static int launchCount = 0;
-        private static readonly int maxLaunCount = 10;
+        private static readonly int maxLaunchCount = 10;
 
         private static object LOCK = new object();
 
@@ -100,16 +100,16 @@ namespace BELVEVEX.Service
                     Process proc = o as Process;
                     LogManager.GetLogger("GUI_Logger").Error("The process {0} exit!.", proc.StartInfo.FileName);
 
-                    bool killed = false;
+                    bool launched = false;
                     foreach (Process item in processList)
                     {
                         if (item == proc)
                         {
-                            killed = true;
+                            launched = true;
                             break;
                         }
                     }
-                    if (!killed)
+                    if (!launched)
                     {
                         return;
                     }
@@ -119,7 +119,7 @@ namespace BELVEVEX.Service
                     }
                     processList.Clear();
                     KillExist();
-                    if (launchCount++ >= maxLaunCount)
+                    if (launchCount++ >= maxLaunchCount)
                     {
                         LogManager.GetLogger("GUI_Logger").Error("Exceed max restart count.Can not restart again!!!");
                         return;
@@ -145,13 +145,13 @@ namespace BELVEVEX.Service
             XmlNodeList processNodes = xmlConfigDoc.SelectNodes(XPath4Process);
             if (null != processes && null != processNodes)
             {
-                String residue;
+                String processName;
                 foreach (XmlNode node in processNodes)
                 {
-                    residue = Path.GetFileNameWithoutExtension(node.InnerText).ToLower();
+                    processName = Path.GetFileNameWithoutExtension(node.InnerText).ToLower();
                     foreach (Process process in processes)
                     {
-                        if (process.ProcessName.ToLower() == residue)
+                        if (process.ProcessName.ToLower() == processName)
                         {
                             try
                             {
@@ -310,13 +310,13 @@ namespace BELVEVEX.Service
                         try
                         {
                             StreamReader streamReader = new StreamReader(fileName);
-                            int ln = 0;
+                            int lineCount = 0;
                             while (null != streamReader.ReadLine())
                             {
-                                ln++;
+                                lineCount++;
                             }
                             streamReader.Close();
-                            if (ln < 4)
+                            if (lineCount < 4)
                             {
                                 File.Delete(fileName);
                             }

@@ -51,15 +51,15 @@ namespace BELVEVEX.Service
                 String strError = string.Empty;
                 if (lines.Length > 0)
                 {
-                    WebConfig.Update(BELVEVEX.Web.WebConfig.IDCLANGUAGE, lines[0], CurrentLanguage, ref strError);
+                    WebConfig.Update(WebConfig.IDCLANGUAGE, lines[0], CurrentLanguage, ref strError);
                 }
                 if (lines.Length > 1)
                 {
-                    WebConfig.Update(BELVEVEX.Web.WebConfig.IDCAGENT, lines[1], CurrentLanguage, ref strError);
+                    WebConfig.Update(WebConfig.IDCAGENT, lines[1], CurrentLanguage, ref strError);
                 }
                 if (lines.Length > 2)
                 {
-                    WebConfig.Update(BELVEVEX.Web.WebConfig.IDCPORT, lines[2], CurrentLanguage, ref strError);
+                    WebConfig.Update(WebConfig.IDCPORT, lines[2], CurrentLanguage, ref strError);
                 }
                 File.Delete(configTxt);
             }

@@ -45,7 +45,7 @@ namespace BELVEVEX.Service
             // 
             // BELVEVEXServiceProcessInstaller
             // 
-            this.BELVEVEXServiceProcessInstaller = new System.ServiceProcess.ServiceProcessInstaller();
+            this.BELVEVEXServiceProcessInstaller = new ServiceProcessInstaller();
             this.BELVEVEXServiceProcessInstaller.Account = ServiceAccount.LocalSystem;
             BELVEVEXServiceProcessInstaller.Password = null;
             BELVEVEXServiceProcessInstaller.Username = null;
